@@ -38,7 +38,7 @@ namespace MengHuanMultiWindow
                 var layout = args.Length >= 4 &&
                              string.Equals(args[3], "one-plus-four", StringComparison.OrdinalIgnoreCase)
                     ? MainForm.LayoutType.OnePlusFour
-                    : MainForm.LayoutType.Standard;
+                    : MainForm.LayoutType.AutoGrid;
                 Environment.ExitCode = MainForm.ArrangeExistingForDiagnostics(source, layout) ? 0 : 1;
                 return;
             }
