@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 
 namespace MengHuanMultiWindow
 {
@@ -61,8 +60,8 @@ namespace MengHuanMultiWindow
             int windowHeight = Math.Max(1, clientHeight + frameHeight);
             // The group's total size drives alignment, so the last row must not be counted with
             // more windows than the top row.
-            int formsWidth = columns * windowWidth + (columns - 1) * horizontalSpacing;
-            int formsHeight = rows * windowHeight + (rows - 1) * verticalSpacing;
+            int totalWidth = columns * windowWidth + (columns - 1) * horizontalSpacing;
+            int totalHeight = rows * windowHeight + (rows - 1) * verticalSpacing;
 
             bool left = alignment == 1 || alignment == 3;
             bool right = alignment == 2 || alignment == 4;
@@ -70,8 +69,8 @@ namespace MengHuanMultiWindow
             bool bottom = alignment == 3 || alignment == 4;
             // Alignment 1 and 3 pin to the left, 2 and 4 to the right, 1 and 2 to the top, 3 and 4
             // to the bottom; 0 and any other value centre on that axis.
-            int x = left ? area.Left + horizontalSpacing : right ? area.Right - horizontalSpacing - formsWidth : area.Left + (area.Width - formsWidth) / 2;
-            int y = top ? area.Top + verticalSpacing : bottom ? area.Bottom - verticalSpacing - formsHeight : area.Top + (area.Height - formsHeight) / 2;
+            int x = left ? area.Left + horizontalSpacing : right ? area.Right - horizontalSpacing - totalWidth : area.Left + (area.Width - totalWidth) / 2;
+            int y = top ? area.Top + verticalSpacing : bottom ? area.Bottom - verticalSpacing - totalHeight : area.Top + (area.Height - totalHeight) / 2;
 
             LayoutPlan plan = new LayoutPlan
             {
@@ -91,7 +90,7 @@ namespace MengHuanMultiWindow
                 // alignment instead of starting at the group's left edge.
                 int itemCount = Math.Min(columns, count - row * columns);
                 int rowWidth = itemCount * windowWidth + Math.Max(0, itemCount - 1) * horizontalSpacing;
-                int startX = left ? x : right ? x + formsWidth - rowWidth : x + (formsWidth - rowWidth) / 2;
+                int startX = left ? x : right ? x + totalWidth - rowWidth : x + (totalWidth - rowWidth) / 2;
                 plan.Rectangles.Add(new Rectangle(startX + column * (windowWidth + horizontalSpacing), y + row * (windowHeight + verticalSpacing), windowWidth, windowHeight));
             }
             return plan;
@@ -104,14 +103,14 @@ namespace MengHuanMultiWindow
         /// </summary>
         private static LayoutPlan CreateOnePlusFourPlan(Rectangle area, int count, int frameWidth, int frameHeight)
         {
-            int quadWidth = area.Width / 2;
+            int halfWidth = area.Width / 2;
             // An odd width gives the extra pixel to the right half, so both halves together cover
             // the whole area.
-            int sideWidth = area.Width - quadWidth;
-            int quadLeft = area.Left + quadWidth;
+            int sideWidth = area.Width - halfWidth;
+            int sideLeft = area.Left + halfWidth;
             int mainWidth;
             int mainHeight;
-            CalculateLargestWindow(quadWidth, area.Height, frameWidth, frameHeight, out mainWidth, out mainHeight);
+            CalculateLargestWindow(halfWidth, area.Height, frameWidth, frameHeight, out mainWidth, out mainHeight);
 
             LayoutPlan plan = new LayoutPlan
             {
@@ -124,7 +123,7 @@ namespace MengHuanMultiWindow
             };
             // The large window is centred inside the left half; the self-test expects it to reach
             // the middle exactly, which holds only when the 4:3 fit is limited by width.
-            plan.Rectangles.Add(new Rectangle(area.Left + (quadWidth - mainWidth) / 2, area.Top + (area.Height - mainHeight) / 2, mainWidth, mainHeight));
+            plan.Rectangles.Add(new Rectangle(area.Left + (halfWidth - mainWidth) / 2, area.Top + (area.Height - mainHeight) / 2, mainWidth, mainHeight));
 
             int sideCount = count - 1;
             if (sideCount <= 0)
@@ -136,14 +135,14 @@ namespace MengHuanMultiWindow
             int rows = (sideCount + columns - 1) / columns;
             int cellWidth = sideWidth / columns;
             int cellHeight = area.Height / rows;
-            int sideClientWidth;
-            int sideClientHeight;
-            CalculateLargestWindow(cellWidth, cellHeight, frameWidth, frameHeight, out sideClientWidth, out sideClientHeight);
+            int sideWindowWidth;
+            int sideWindowHeight;
+            CalculateLargestWindow(cellWidth, cellHeight, frameWidth, frameHeight, out sideWindowWidth, out sideWindowHeight);
             // Side cells are packed with no gaps, so the totals are the cell window size
             // multiplied by the column and row counts.
-            int totalWidth = columns * sideClientWidth;
-            int totalHeight = rows * sideClientHeight;
-            int startX = quadLeft + (sideWidth - totalWidth) / 2;
+            int totalWidth = columns * sideWindowWidth;
+            int totalHeight = rows * sideWindowHeight;
+            int startX = sideLeft + (sideWidth - totalWidth) / 2;
             int startY = area.Top + (area.Height - totalHeight) / 2;
 
             for (int index = 0; index < sideCount; index++)
@@ -151,9 +150,9 @@ namespace MengHuanMultiWindow
                 int row = index / columns;
                 int column = index % columns;
                 int itemCount = Math.Min(columns, sideCount - row * columns);
-                int rowWidth = itemCount * sideClientWidth;
+                int rowWidth = itemCount * sideWindowWidth;
                 int rowStartX = startX + (totalWidth - rowWidth) / 2;
-                plan.Rectangles.Add(new Rectangle(rowStartX + column * sideClientWidth, startY + row * sideClientHeight, sideClientWidth, sideClientHeight));
+                plan.Rectangles.Add(new Rectangle(rowStartX + column * sideWindowWidth, startY + row * sideWindowHeight, sideWindowWidth, sideWindowHeight));
             }
             return plan;
         }
