@@ -28,13 +28,13 @@ namespace MengHuanMultiWindow
         private readonly Panel progressTrack;
         private readonly Panel progressFill;
         private BackgroundWorker worker;
-        private int alignmentFlags = 0;
+        private int selectedAlignment = 0;
 
         public MainForm()
         {
             var ink = Color.FromArgb(10, 16, 26);
             var panel = Color.FromArgb(18, 28, 42);
-            var paleInk = Color.FromArgb(8, 14, 23);
+            var deepInk = Color.FromArgb(8, 14, 23);
             var border = Color.FromArgb(43, 61, 82);
             var accent = Color.FromArgb(255, 197, 66);
             var cyan = Color.FromArgb(54, 224, 244);
@@ -49,7 +49,7 @@ namespace MengHuanMultiWindow
             var subtitle = new Label { Location = new Point(20, 43), Size = new Size(660, 22), ForeColor = muted, Text = "自动补足游戏窗口 | 保持 4:3 比例 | 根据屏幕工作区智能排列" };
             var panelControl = new Panel { Location = new Point(16, 70), Size = new Size(668, 258), BackColor = panel };
             var launcherLabel = new Label { Location = new Point(16, 14), Size = new Size(90, 25), Text = "游戏启动器：", TextAlign = ContentAlignment.MiddleLeft };
-            launcherPathBox = new TextBox { Location = new Point(106, 15), Size = new Size(430, 25), ReadOnly = true, TabStop = false, Text = DetectLauncherPath(), BackColor = paleInk, ForeColor = Color.FromArgb(196, 218, 238), BorderStyle = BorderStyle.None };
+            launcherPathBox = new TextBox { Location = new Point(106, 15), Size = new Size(430, 25), ReadOnly = true, TabStop = false, Text = DetectLauncherPath(), BackColor = deepInk, ForeColor = Color.FromArgb(196, 218, 238), BorderStyle = BorderStyle.None };
             var browseButton = new Button { Location = new Point(545, 13), Size = new Size(104, 29), Text = "浏览…" };
             StyleButton(browseButton, Color.FromArgb(29, 43, 62), cyan, border);
             browseButton.Click += delegate
@@ -156,15 +156,14 @@ namespace MengHuanMultiWindow
             {
                 // The button's index in alignmentNames becomes the alignment value passed to the
                 // layout engine, with 0 meaning centred.
-                int flags = i;
-                var button = new Button { Location = new Point(91 + i * 111, 92), Size = new Size(101, 29), Text = alignmentNames[i], Tag = flags };
+                var button = new Button { Location = new Point(91 + i * 111, 92), Size = new Size(101, 29), Text = alignmentNames[i], Tag = i };
                 StyleButton(button, i == 0 ? Color.FromArgb(19, 91, 106) : Color.FromArgb(24, 37, 53), i == 0 ? cyan : Color.FromArgb(186, 207, 226), border);
                 button.Click += delegate
                 {
-                    alignmentFlags = Convert.ToInt32(button.Tag);
+                    selectedAlignment = Convert.ToInt32(button.Tag);
                     for (int j = 0; j < alignmentButtons.Length; j++)
                     {
-                        bool pressed = Convert.ToInt32(alignmentButtons[j].Tag) == alignmentFlags;
+                        bool pressed = Convert.ToInt32(alignmentButtons[j].Tag) == selectedAlignment;
                         alignmentButtons[j].BackColor = pressed ? Color.FromArgb(19, 91, 106) : Color.FromArgb(24, 37, 53);
                         alignmentButtons[j].ForeColor = pressed ? cyan : Color.FromArgb(186, 207, 226);
                     }
@@ -174,7 +173,7 @@ namespace MengHuanMultiWindow
 
             statusLabel = new Label { AutoEllipsis = true, Location = new Point(16, 132), Size = new Size(633, 32), ForeColor = cyan, Text = "等待操作：请选择数量和排列方式，然后点击“补足数量并排列”。" };
             progressBar = new ProgressBar { Location = new Point(-100, -100), Size = new Size(1, 1), Minimum = 0, Maximum = 5, Visible = false };
-            progressTrack = new Panel { Location = new Point(16, 165), Size = new Size(633, 8), BackColor = paleInk };
+            progressTrack = new Panel { Location = new Point(16, 165), Size = new Size(633, 8), BackColor = deepInk };
             progressFill = new Panel { Location = new Point(0, 0), Size = new Size(0, 8), BackColor = cyan };
             progressTrack.Controls.Add(progressFill);
             runButton = new Button { Location = new Point(16, 189), Size = new Size(202, 36), Text = "补足数量并排列" };
@@ -295,7 +294,7 @@ namespace MengHuanMultiWindow
             };
             // The work area comes from the screen that currently shows this form, captured on the
             // UI thread before the worker starts.
-            worker.RunWorkerAsync(new WorkOptions { TargetCount = target, Layout = (LayoutType)layoutSelector.SelectedIndex, Alignment = alignmentFlags, LaunchMissing = launchMissing, LauncherPath = launcherPath, StartupTimeoutSeconds = timeoutSeconds, TargetArea = Screen.FromControl(this).WorkingArea });
+            worker.RunWorkerAsync(new WorkOptions { TargetCount = target, Layout = (LayoutType)layoutSelector.SelectedIndex, Alignment = selectedAlignment, LaunchMissing = launchMissing, LauncherPath = launcherPath, StartupTimeoutSeconds = timeoutSeconds, TargetArea = Screen.FromControl(this).WorkingArea });
         }
 
         private void UpdateProgressVisual()
@@ -325,16 +324,16 @@ namespace MengHuanMultiWindow
             {
                 // Ordinal of the window about to be started, counted from one. With two windows
                 // found, this is 3.
-                int usingOrdinal = windows.Count + 1;
-                worker.ReportProgress(windows.Count, String.Format("正在启动第 {0} 个游戏窗口，请稍候……", usingOrdinal));
+                int launchOrdinal = windows.Count + 1;
+                worker.ReportProgress(windows.Count, String.Format("正在启动第 {0} 个游戏窗口，请稍候……", launchOrdinal));
                 int before = windows.Count;
                 Process.Start(new ProcessStartInfo { FileName = options.LauncherPath, WorkingDirectory = Path.GetDirectoryName(options.LauncherPath), UseShellExecute = true });
                 // Waits for exactly one more window than before this launch. If the count is still
                 // no higher when the timeout runs out, the whole run stops with an error rather
                 // than launching again.
                 windows = WaitForWindowCount(before + 1, TimeSpan.FromSeconds(options.StartupTimeoutSeconds));
-                if (windows.Count <= before) throw new TimeoutException(String.Format("第 {0} 个游戏窗口在 {1} 秒内没有出现。可以确认登录界面后点击“仅排列现有窗口”。", usingOrdinal, options.StartupTimeoutSeconds));
-                worker.ReportProgress(Math.Min(windows.Count, target), String.Format("第 {0} 个窗口已打开。", usingOrdinal));
+                if (windows.Count <= before) throw new TimeoutException(String.Format("第 {0} 个游戏窗口在 {1} 秒内没有出现。可以确认登录界面后点击“仅排列现有窗口”。", launchOrdinal, options.StartupTimeoutSeconds));
+                worker.ReportProgress(Math.Min(windows.Count, target), String.Format("第 {0} 个窗口已打开。", launchOrdinal));
                 // Windows are listed by start time, so a new client lands in the next cell and
                 // earlier ones keep their places.
                 ArrangeWindows(windows.Take(target).ToList(), options.Layout, target, options.Alignment, options.TargetArea, false);

@@ -150,7 +150,7 @@ namespace MengHuanMultiWindow.Tests
                 ButtonOf(form, "2").PerformClick();
                 ButtonOf(form, "上右").PerformClick();
                 Assert.Equal(2, Field<NumericUpDown>(form, "countSelector").Value);
-                Assert.Equal(2, Field<int>(form, "alignmentFlags"));
+                Assert.Equal(2, Field<int>(form, "selectedAlignment"));
 
                 // The layout menu is reached through the layout button's click handler.
                 Button layoutButton = Field<Button>(form, "layoutChoiceButton");
