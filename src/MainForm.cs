@@ -145,7 +145,6 @@ namespace MengHuanMultiWindow
             }
             layoutChoiceButton.Click += delegate { layoutMenu.Show(layoutChoiceButton, new Point(0, layoutChoiceButton.Height)); };
 
-            var timeoutLabel = new Label { Location = new Point(-100, -100), Size = new Size(1, 1), Visible = false };
             // The startup timeout is hidden and stays at its default of 180 seconds per window
             // unless the value is changed in code.
             timeoutSelector = new NumericUpDown { Location = new Point(-100, -100), Size = new Size(1, 1), Minimum = 30, Maximum = 300, Increment = 30, Value = 180, Visible = false };
@@ -211,7 +210,7 @@ namespace MengHuanMultiWindow
             panelControl.Controls.AddRange(new Control[] { launcherLabel, launcherPathBox, browseButton, countLabel, layoutLabel });
             panelControl.Controls.AddRange(countButtons);
             panelControl.Controls.Add(layoutChoiceButton);
-            panelControl.Controls.AddRange(new Control[] { alignmentLabel });
+            panelControl.Controls.Add(alignmentLabel);
             panelControl.Controls.AddRange(alignmentButtons);
             panelControl.Controls.Add(statusLabel);
             panelControl.Controls.AddRange(new Control[] { progressTrack, runButton, arrangeButton, exitButton, note });
@@ -235,7 +234,7 @@ namespace MengHuanMultiWindow
             button.Cursor = Cursors.Hand;
         }
 
-        private void StartWork(Boolean launchMissing)
+        private void StartWork(bool launchMissing)
         {
             // A second click while the worker runs is ignored, so two runs never move the same
             // windows at once.
@@ -244,7 +243,7 @@ namespace MengHuanMultiWindow
             for (int i = 0; i < countButtons.Length; i++) countButtons[i].Enabled = false;
             for (int i = 0; i < alignmentButtons.Length; i++) alignmentButtons[i].Enabled = false;
             layoutChoiceButton.Enabled = false;
-            String launcherPath = launcherPathBox.Text.Trim();
+            string launcherPath = launcherPathBox.Text.Trim();
             // Only a run that launches clients needs a valid launcher; arrange-only works without
             // one.
             if (launchMissing && (!File.Exists(launcherPath) || !String.Equals(Path.GetFileName(launcherPath), "MyLauncher_x64r.exe", StringComparison.OrdinalIgnoreCase)))
@@ -268,7 +267,7 @@ namespace MengHuanMultiWindow
             UpdateProgressVisual();
             statusLabel.Text = "正在检查游戏窗口……";
             worker = new BackgroundWorker { WorkerReportsProgress = true };
-            worker.DoWork += new DoWorkEventHandler(DoWork);
+            worker.DoWork += DoWork;
             worker.ProgressChanged += delegate(object sender, ProgressChangedEventArgs e)
             {
                 // Reported values are clamped because the number of windows found can be above the
